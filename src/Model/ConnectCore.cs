@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using ConfigApp.Utils;
 using System.Xml.Serialization;
 using System.IO.Ports;
@@ -7,6 +8,12 @@ using Zeroconf;
 
 namespace ConfigApp.Model
 {
+    public enum DEVICE_TYPE
+    {
+        UNKONWN,
+        EEDII
+    }
+
     public abstract class ConnectDeviceBase
     {
         public DEVICE_TYPE Type { get; set; }
@@ -35,6 +42,72 @@ namespace ConfigApp.Model
         {
             Devices = devices;
             DetectedTime = detectedTime;
+        }
+    }
+
+    public class BonjourDetectManager
+    {
+        private static BonjourDetectManager instance;
+
+        private string m_protocol = "_eedii._tcp.local.";
+
+        public event EventHandler<BonjourDetectedEEDIIArgs> BonjourEEDIIDetected;
+
+        public static BonjourDetectManager Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    instance = new BonjourDetectManager();
+                }
+                return instance;
+            }
+        }
+
+        /// <summary>
+        /// Starts browsing in the background every 10 seconds; detected entries drop after 30
+        /// seconds unseen, so the period stays well under that.
+        /// </summary>
+        public void Initialize()
+        {
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    Task period = Task.Delay(10000);
+                    await DetectEEDII();
+                    await period;
+                }
+            });
+        }
+
+        private async Task DetectEEDII()
+        {
+            try
+            {
+                DateTime detectedTime = DateTime.Now;
+                IReadOnlyList<IZeroconfHost> hosts = await ZeroconfResolver.ResolveAsync(m_protocol, TimeSpan.FromSeconds(3));
+                List<BonjourDetectedEEDIIInfo> devices = new List<BonjourDetectedEEDIIInfo>();
+                foreach (IZeroconfHost host in hosts)
+                {
+                    LogUtil.Debug("[Bonjour] {0} found", host.IPAddress);
+                    EEDIIDeviceInfo info = EEDIIControlManager.Instance.GetDeviceInfo(host.IPAddress);
+                    if (info != null)
+                    {
+                        devices.Add(new BonjourDetectedEEDIIInfo(host.IPAddress, info.DeviceName, info.SN));
+                    }
+                }
+
+                if (BonjourEEDIIDetected != null)
+                {
+                    BonjourEEDIIDetected(this, new BonjourDetectedEEDIIArgs(devices, detectedTime));
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Exception(ex);
+            }
         }
     }
 }

@@ -170,4 +170,75 @@ namespace ConfigApp.Model
         }
 
     }
+
+    public class DBManager
+    {
+        private static DBManager instance;
+
+        private SQLiteConfigTable m_configTable = new SQLiteConfigTable();
+        private SQLiteConnectionHistoryTable m_connectionHistoryTable = new SQLiteConnectionHistoryTable();
+        private SQLiteSearchedInfoTable m_searchedInfoTable = new SQLiteSearchedInfoTable();
+
+        public event EventHandler<ConnectionHistoryDBChangedArgs> ConnectionHistoryDBChanged;
+        public event EventHandler<SearchedInfoDBChangedArgs> SearchedInfoDBChanged;
+
+        private DBManager()
+        {
+            m_configTable.Initialize();
+            m_connectionHistoryTable.Initialize();
+            m_searchedInfoTable.Initialize();
+        }
+
+        public static DBManager Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    instance = new DBManager();
+                }
+                return instance;
+            }
+        }
+
+        public List<ConnectionHistoryInfo> GetConnectionHistoryInfo()
+        {
+            return m_connectionHistoryTable.GetRecentConnectionList();
+        }
+
+        public List<string> GetSearchedInfo()
+        {
+            return m_searchedInfoTable.GetSearchedInfoList();
+        }
+
+        public string GetConfigValueByKey(string key, string defaultValue)
+        {
+            return m_configTable.GetConfigValueByKey(key, defaultValue);
+        }
+
+        public int UpdateConfig(string key, string value)
+        {
+            return m_configTable.UpdateConfig(key, value);
+        }
+
+        public int UpdateEEDConnectionInfo(string deviceName, string deviceIp, string deviceSN, long timeTicks)
+        {
+            int result = m_connectionHistoryTable.UpdateEEDConnectionInfo(deviceName, deviceIp, deviceSN, timeTicks);
+            if (ConnectionHistoryDBChanged != null)
+            {
+                ConnectionHistoryDBChanged(this, new ConnectionHistoryDBChangedArgs(GetConnectionHistoryInfo()));
+            }
+            return result;
+        }
+
+        public int UpdateSearchedInfo(string searchedInfo, long timeTicks)
+        {
+            int result = m_searchedInfoTable.UpdateSearchedInfo(searchedInfo, timeTicks);
+            if (SearchedInfoDBChanged != null)
+            {
+                SearchedInfoDBChanged(this, new SearchedInfoDBChangedArgs(GetSearchedInfo()));
+            }
+            return result;
+        }
+    }
 }

@@ -31,7 +31,10 @@ namespace ConfigApp.ViewModels
         {
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                ConnectDeviceManager.Instance.ConnectDeviceByIp(ip);
+                if (ConnectDeviceManager.Instance.ConnectDeviceByIp(ip) && ConnectDeviceManager.Instance.CurrentConnectDevice is EEDIIDeviceInfo device)
+                {
+                    DBManager.Instance.UpdateEEDConnectionInfo(device.DeviceName, device.IP, device.SN, DateTime.Now.Ticks);
+                }
             }, new CancellationTokenSource().Token);
         }
     }

@@ -171,4 +171,11 @@ namespace ConfigApp.Views
             e.Handled = true;
         }
     }
+
+    public enum REMEBER_ME_TYPE
+    {
+        NONE,
+        ALTERATION_DEVICE_REMEMBER_ME,
+        TERMS
+    }
 }
