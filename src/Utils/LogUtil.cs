@@ -40,10 +40,11 @@ namespace ConfigApp.Utils
         {
             try
             {
-                string path = Path.Combine(Path.GetDirectoryName(DBUtil.DatabasePath), "ConfigApp.log");
+                string folder = Path.GetDirectoryName(DBUtil.DatabasePath);
                 lock (m_locker)
                 {
-                    File.AppendAllText(path, string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}",
+                    Directory.CreateDirectory(folder);
+                    File.AppendAllText(Path.Combine(folder, "ConfigApp.log"), string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}",
                         DateTime.Now, level, message, Environment.NewLine));
                 }
             }
