@@ -8,6 +8,7 @@
  */
 using System;
 using System.Net;
+using System.Net.Http;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -136,7 +137,10 @@ namespace ConfigApp.Model
                         LogUtil.Debug("[EEDII KeepAlive[{0}]] Time out to get receive response. try again", i);
                         continue;
                     }
-                    else if (ex.Status == WebExceptionStatus.ConnectFailure || ex.Status == WebExceptionStatus.ConnectionClosed) {
+                    // On .NET a refused or unreachable connection arrives as UnknownError with a
+                    // ConnectionError inside, where .NET Framework gave ConnectFailure.
+                    else if (ex.Status == WebExceptionStatus.ConnectFailure || ex.Status == WebExceptionStatus.ConnectionClosed
+                        || (ex.InnerException as HttpRequestException)?.HttpRequestError == HttpRequestError.ConnectionError) {
                         LogUtil.Debug("[EEDII KeepAlive[{0}]] connection issue happened", i);
                         ret = false;
                         break;
