@@ -136,13 +136,18 @@ namespace ConfigApp.Views
 
                 (ViewUtil.GetMainWindow() as MainWindow).Opacity = 0.5;
 
-                dialog = new CustomMessageBox();
+                // A local dialog, so a box opened while this one is modal can't replace the one
+                // whose result is read below.
+                CustomMessageBox dialog = new CustomMessageBox();
                 dialog.Buttons = button;
                 dialog.RememberMeType = type;
                 dialog.TitleText.Text = title;
                 dialog.MessageText.Text = message;
                 dialog.Owner = (Window)ViewUtil.GetMainWindow();
                 dialog.ShowDialog();
+                // Closing by the title bar or Alt+F4 sets no result, and no button took the count down.
+                if (dialog.Result == MessageBoxResult.None)
+                    openDialogCount--;
 
                 LogUtil.Debug("[CustomMessageBox] Set background opacity back to 1.0 after close dialog");
 

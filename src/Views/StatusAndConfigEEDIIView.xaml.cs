@@ -112,6 +112,11 @@ namespace ConfigApp.Views
 
         private void ControlButton_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
+            // Leaving while the button is still held ends the hold: the release comes elsewhere
+            // and never reaches this image, so the stop is sent here.
+            if (e.LeftButton == MouseButtonState.Pressed)
+                ControlButton_MouseLeftButtonUp(sender, null);
+
             Image control = (Image)sender;
             control.Source = null;
 
