@@ -114,7 +114,9 @@ namespace ConfigApp.Model
 
                     LogUtil.Debug("[EEDII] ConnectionCheckTimer_Tick, {0} Check connection", device.IP);
 
-                    if (!EEDIIControlManager.Instance.IsAlive(device.IP))
+                    // A connect that finished while this check ran owns the timer now, so a dead
+                    // old device doesn't stop it.
+                    if (!EEDIIControlManager.Instance.IsAlive(device.IP) && CurrentConnectDevice == device)
                     {
                         // Stopping first keeps the repeating timer from raising ConnectAbort again
                         // on every later tick; only a new connect or a refresh starts it again.

@@ -216,6 +216,7 @@ namespace ConfigApp.Model
                 if (ex.Response != null) {
                     HttpWebResponse res = (HttpWebResponse)ex.Response;
                     LogUtil.Error("[EEDII] CameraControl Error, status_code: [{0}]", (int)res.StatusCode);
+                    res.Close();
                 }
 
             }
@@ -265,6 +266,7 @@ namespace ConfigApp.Model
                 {
                     HttpWebResponse res = (HttpWebResponse)ex.Response;
                     LogUtil.Error("[EEDII] ChangeCodecMode Error, status_code: [{0}]", (int)res.StatusCode);
+                    res.Close();
                 }
             }
             catch (Exception ex)
@@ -314,6 +316,7 @@ namespace ConfigApp.Model
                 {
                     HttpWebResponse res = (HttpWebResponse)ex.Response;
                     LogUtil.Error("[EEDII] ChangeIsTrackingOnOff Error, status_code: [{0}]", (int)res.StatusCode);
+                    res.Close();
                 }
             }
             catch (Exception ex)

@@ -177,8 +177,8 @@ namespace ConfigApp.Model
             bool isDriverExist = false;
             try
             {
-                System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver WHERE Name='BthLEEnum'");
-                System.Management.ManagementObjectCollection col = searcher.Get();
+                using System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver WHERE Name='BthLEEnum'");
+                using System.Management.ManagementObjectCollection col = searcher.Get();
                 if (col.Count > 0)
                 {
                     isDriverExist = true;

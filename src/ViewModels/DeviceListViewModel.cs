@@ -259,11 +259,13 @@ namespace ConfigApp.ViewModels
             {
                 iBeaconDetectManager.Instance.BeaconDetected += DeviceListViewModel_BeaconDetected;
                 iBeaconDetectManager.Instance.StartBeaconScan();
-                iBeaconDectedTimer = new DispatcherTimer();
-                iBeaconDectedTimer.Interval = new TimeSpan(0, 0, 5);
-                iBeaconDectedTimer.Tick += iBeaconDectedTimer_Tick;
-                iBeaconDectedTimer.Start();
             }
+            // Bonjour-detected devices are dropped and sorted by this timer too, so it runs
+            // without the BLE driver as well.
+            iBeaconDectedTimer = new DispatcherTimer();
+            iBeaconDectedTimer.Interval = new TimeSpan(0, 0, 5);
+            iBeaconDectedTimer.Tick += iBeaconDectedTimer_Tick;
+            iBeaconDectedTimer.Start();
 
             GetConnectionHistoryInfo(DBManager.Instance.GetConnectionHistoryInfo());
             DBManager.Instance.ConnectionHistoryDBChanged += DeviceListViewModel_ConnectionHistoryDBChanged;
@@ -410,7 +412,9 @@ namespace ConfigApp.ViewModels
             {
                 Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    DetectedDeviceInfoList.Add(info);
+                    // A second report of the same address can arrive before this add runs.
+                    if (!DetectedDeviceInfoList.Any(x => x.IpAddress == info.IpAddress))
+                        DetectedDeviceInfoList.Add(info);
                 }));
             }
         }
