@@ -177,7 +177,7 @@ namespace ConfigApp.Model
                             // The codec-mode and tracking reads run inside the first response's
                             // using block, so that response stays open until they finish.
                             url = string.Format(this.codecModeUrl , ip);
-                            request = HttpUtil.Create(String.Format(url, ip));
+                            request = HttpUtil.Create(url);
                             request.Method = "GET";
                             request.Timeout = 2000;
 
@@ -199,7 +199,7 @@ namespace ConfigApp.Model
                                 else
                                 {
                                     url = string.Format(this.trackingOnOffUrl, ip);
-                                    request = HttpUtil.Create(String.Format(url, ip));
+                                    request = HttpUtil.Create(url);
                                     request.Method = "GET";
                                     request.Timeout = 2000;
 
@@ -291,7 +291,7 @@ namespace ConfigApp.Model
                             (CurrentConnectDevice as EEDIIDeviceInfo).ModeBase = (string)parser["baseMode"];
                             (CurrentConnectDevice as EEDIIDeviceInfo).TargetIP = (string)parser["targetIP"];
                             url = string.Format(this.codecModeUrl, ip);
-                            request = HttpUtil.Create(String.Format(url, ip));
+                            request = HttpUtil.Create(url);
                             request.Method = "GET";
                             request.Timeout = 2000;
 
@@ -311,7 +311,7 @@ namespace ConfigApp.Model
                                 else
                                 {
                                     url = string.Format(this.trackingOnOffUrl, ip);
-                                    request = HttpUtil.Create(String.Format(url, ip));
+                                    request = HttpUtil.Create(url);
                                     request.Method = "GET";
                                     request.Timeout = 2000;
 
