@@ -143,7 +143,7 @@ namespace ConfigApp.Views
                 dialog.RememberMeType = type;
                 dialog.TitleText.Text = title;
                 dialog.MessageText.Text = message;
-                dialog.Owner = (Window)ViewUtil.GetMainWindow();
+                dialog.Owner = ViewUtil.GetMainWindow();
                 dialog.ShowDialog();
                 // Closing by the title bar or Alt+F4 sets no result, and no button took the count down.
                 if (dialog.Result == MessageBoxResult.None)
