@@ -71,9 +71,9 @@ namespace ConfigApp.Model
                 _iBeaconDetected.AddEventHandler(_iBeaconScannerClassObj, handler);
 
                 _bluetoothTurnedOff = type.GetEvent("BluetoothTurnedOff");
-                MethodInfo hMethod = this.GetType().GetMethod("Bluetooth_TurnedOff", paramTypes);
-                Delegate hd = Delegate.CreateDelegate(_bluetoothTurnedOff.EventHandlerType, null, hMethod);
-                _bluetoothTurnedOff.AddEventHandler(_iBeaconScannerClassObj, hd);
+                MethodInfo turnedOffMethod = this.GetType().GetMethod("Bluetooth_TurnedOff", paramTypes);
+                Delegate turnedOffHandler = Delegate.CreateDelegate(_bluetoothTurnedOff.EventHandlerType, null, turnedOffMethod);
+                _bluetoothTurnedOff.AddEventHandler(_iBeaconScannerClassObj, turnedOffHandler);
 
                 _Initialize.Invoke(_iBeaconScannerClassObj, null);
 
@@ -136,12 +136,12 @@ namespace ConfigApp.Model
 
                     if (payload.Length >= 23)
                     {
-                        byte[] guIDArray = new byte[16];
-                        for (int i = 0; i < guIDArray.Length; i++)
+                        byte[] guidBytes = new byte[16];
+                        for (int i = 0; i < guidBytes.Length; i++)
                         {
-                            guIDArray[i] = payload[i + 2];
+                            guidBytes[i] = payload[i + 2];
                         }
-                        if (new Guid(guIDArray) == EEDIIbaseGuid)
+                        if (new Guid(guidBytes) == EEDIIbaseGuid)
                         {
                             string ipString = DecryptIpAddress(new byte[] { payload[18], payload[19], payload[20], payload[21] });
                             if (!"0.0.0.0".Equals(ipString))
