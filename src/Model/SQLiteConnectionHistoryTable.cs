@@ -67,10 +67,10 @@ namespace ConfigApp.Model
             try
             {
                 DBUtil.Lock.AcquireWriteLock();
-                using (SQLiteConnection m_dbConnection = DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection = DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = this.m_strCreateConnectionHistoryTableCommand;
                     command.ExecuteNonQuery();
                     command.Dispose();
@@ -94,10 +94,10 @@ namespace ConfigApp.Model
             try
             {  
                 DBUtil.Lock.AcquireReadLock();
-                using (SQLiteConnection m_dbConnection =  DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection =  DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = m_strQueryConnectionInfoCommand;
                     SQLiteDataReader reader = command.ExecuteReader();
                     while (reader.Read())
@@ -118,7 +118,7 @@ namespace ConfigApp.Model
                     }
 
                     reader.Close();
-                    m_dbConnection.Close();
+                    dbConnection.Close();
                 }
             }
             catch (Exception exp)
@@ -146,10 +146,10 @@ namespace ConfigApp.Model
             try
             {
                 DBUtil.Lock.AcquireWriteLock();
-                using (SQLiteConnection m_dbConnection = DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection = DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = m_strInsertOrReplaceConnectionInfoCommand;
 
                     // 对于设备名, SN, IP地址, 使用string参数		
@@ -168,7 +168,7 @@ namespace ConfigApp.Model
                     // 返回更新行的数目
                     rownum = command.ExecuteNonQuery();
 
-                    m_dbConnection.Close();
+                    dbConnection.Close();
 
                     LogUtil.Debug("{0} update {1} row(s)", TABLE_NAME, rownum);
                 }

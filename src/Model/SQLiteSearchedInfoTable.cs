@@ -51,10 +51,10 @@ namespace ConfigApp.Model
             try
             {
                 DBUtil.Lock.AcquireWriteLock();
-                using (SQLiteConnection m_dbConnection = DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection = DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = this.m_strCreateSearchedInfoTableCommand;
                     command.ExecuteNonQuery();
                     command.Dispose();
@@ -77,10 +77,10 @@ namespace ConfigApp.Model
             try
             {
                 DBUtil.Lock.AcquireReadLock();
-                using (SQLiteConnection m_dbConnection =  DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection =  DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = m_strQuerySearchedInfoCommand;
                     SQLiteDataReader reader = command.ExecuteReader();
                     while (reader.Read())
@@ -92,7 +92,7 @@ namespace ConfigApp.Model
                     }
 
                     reader.Close();
-                    m_dbConnection.Close();
+                    dbConnection.Close();
 
                     // 按时间降序排序
                     List<KeyValuePair<string, long>> list = dict.ToList();
@@ -129,10 +129,10 @@ namespace ConfigApp.Model
             try
             {
                 DBUtil.Lock.AcquireWriteLock();
-                using (SQLiteConnection m_dbConnection = DBUtil.CreateConnection())
+                using (SQLiteConnection dbConnection = DBUtil.CreateConnection())
                 {
-                    m_dbConnection.Open();
-                    SQLiteCommand command = m_dbConnection.CreateCommand();
+                    dbConnection.Open();
+                    SQLiteCommand command = dbConnection.CreateCommand();
                     command.CommandText = m_strInsertOrReplaceSearchedInfoCommand;
 
                     // 对于搜索信息, 使用string参数		
@@ -147,7 +147,7 @@ namespace ConfigApp.Model
                     // 返回更新行的数目
                     rownum = command.ExecuteNonQuery();
 
-                    m_dbConnection.Close();
+                    dbConnection.Close();
 
                     LogUtil.Debug("{0} update {1} row(s)", TABLE_NAME, rownum);
                 }
